@@ -233,7 +233,7 @@ public sealed class UserProfile
 
     // Compatibilidade superficial: a exibição calculada não é serializada.
     [JsonIgnore]
-    public string DisplayName => PersonType == ProfilePersonType.Legal
+    public string DisplayName => PersonType == ProfilePersonType.LegalEntity
         ? FirstNonEmpty(TradeName, LegalName)
         : FirstNonEmpty(SocialName, FullName);
 
@@ -414,7 +414,7 @@ public sealed class BackupRun
         BackupExecutionStatus.Running => "Em andamento",
         BackupExecutionStatus.Success => "Sucesso",
         BackupExecutionStatus.Incomplete => "Incompleto",
-        BackupExecutionStatus.Error => "Erro",
+        BackupExecutionStatus.Failed => "Erro",
         BackupExecutionStatus.Cancelled => "Cancelado",
         _ => Status.ToString()
     };

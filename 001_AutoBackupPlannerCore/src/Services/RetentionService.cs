@@ -3,11 +3,23 @@
  * app's id, and builds a BackupRun from each manifest. The size total and both deletion paths
  * start from that list and skip reparse points. Before a recursive delete, the code checks again
  * that the folder is a direct child of the normalized destination. Each deletion is then recorded
- * through the shared JsonLogStore.
+ * through the shared JsonLogStore. CleanUpAsync, used from the Runs page, removes the same runs as
+ * CleanOlderThanAsync but collects the folders it cannot delete and reports its progress.
  */
 using AutoBackupPlanner.Core.Models;
 
 namespace AutoBackupPlanner.Core.Services;
+
+/// <summary>
+/// What CleanUpAsync removed: the number of run folders, their size and one message per folder
+/// that could not be deleted.
+/// </summary>
+public sealed record RetentionCleanupResult(int RemovedCount, long RemovedBytes, IReadOnlyList<string> Errors);
+
+/// <summary>
+/// Processed runs out of Total; CurrentFolder is null on the last report, when the cleanup ends.
+/// </summary>
+public sealed record RetentionCleanupProgress(int Processed, int Total, string? CurrentFolder);
 
 /// <summary>Limpa por idade apenas pastas com manifesto do aplicativo no caminho do usuário.</summary>
 public sealed class RetentionService
@@ -49,23 +61,30 @@ public sealed class RetentionService
             // Failed and cancelled runs are left out of the total, even though GetRunsAsync still
             // lists their folders as runs.
             if (run.Status is BackupExecutionStatus.Failed or BackupExecutionStatus.Cancelled) continue;
-            // Walks the tree with an explicit stack instead of recursion, pushing only subfolders
-            // that are not reparse points.
-            var stack = new Stack<string>();
-            stack.Push(run.DestinationPath);
-            while (stack.TryPop(out var directory))
+            total = checked(total + GetDirectorySize(run.DestinationPath, cancellationToken));
+        }
+        return total;
+    }
+
+    private static long GetDirectorySize(string runDirectory, CancellationToken cancellationToken)
+    {
+        long total = 0;
+        // Walks the tree with an explicit stack instead of recursion, pushing only subfolders
+        // that are not reparse points.
+        var stack = new Stack<string>();
+        stack.Push(runDirectory);
+        while (stack.TryPop(out var directory))
+        {
+            foreach (var child in Directory.EnumerateDirectories(directory))
+                if ((File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0)
+                    stack.Push(child);
+            foreach (var file in Directory.EnumerateFiles(directory))
             {
-                foreach (var child in Directory.EnumerateDirectories(directory))
-                    if ((File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0)
-                        stack.Push(child);
-                foreach (var file in Directory.EnumerateFiles(directory))
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) continue;
-                    // The checked addition throws OverflowException if the total exceeds a long,
-                    // instead of wrapping to a negative value.
-                    total = checked(total + new FileInfo(file).Length);
-                }
+                cancellationToken.ThrowIfCancellationRequested();
+                if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) continue;
+                // The checked addition throws OverflowException if the total exceeds a long,
+                // instead of wrapping to a negative value.
+                total = checked(total + new FileInfo(file).Length);
             }
         }
         return total;
@@ -74,6 +93,61 @@ public sealed class RetentionService
     /// <summary>Remove somente filhos diretos cujo manifesto confirma o Guid da execução.</summary>
     public async Task<IReadOnlyList<string>> CleanOlderThanAsync(string destinationPath, int retentionDays,
         CancellationToken cancellationToken = default)
+    {
+        var (destinationRoot, runs) = await GetExpiredRunsAsync(destinationPath, retentionDays, cancellationToken);
+        var removed = new List<string>();
+        foreach (var run in runs)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!await IsConfirmedRunAsync(destinationRoot, run, cancellationToken)) continue;
+
+            Directory.Delete(run.DestinationPath, true);
+            removed.Add(run.DestinationPath);
+            await LogRetentionDeletedAsync(run, retentionDays, cancellationToken);
+        }
+
+        return removed;
+    }
+
+    /// <summary>
+    /// Limpa como CleanOlderThanAsync, mas uma pasta que não pode ser excluída (em uso) entra em
+    /// Errors e as demais continuam. Reports once per folder, then once with no folder at the end.
+    /// </summary>
+    public async Task<RetentionCleanupResult> CleanUpAsync(string destinationPath, int retentionDays,
+        IProgress<RetentionCleanupProgress>? progress = null, CancellationToken cancellationToken = default)
+    {
+        var (destinationRoot, runs) = await GetExpiredRunsAsync(destinationPath, retentionDays, cancellationToken);
+        var removedCount = 0;
+        long removedBytes = 0;
+        var errors = new List<string>();
+        for (var index = 0; index < runs.Count; index++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var run = runs[index];
+            progress?.Report(new RetentionCleanupProgress(index, runs.Count, run.FolderName));
+            if (!await IsConfirmedRunAsync(destinationRoot, run, cancellationToken)) continue;
+
+            var bytes = GetDirectorySize(run.DestinationPath, cancellationToken);
+            try
+            {
+                Directory.Delete(run.DestinationPath, true);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                errors.Add($"{run.FolderName}: {exception.Message}");
+                continue;
+            }
+            removedCount++;
+            removedBytes += bytes;
+            await LogRetentionDeletedAsync(run, retentionDays, cancellationToken);
+        }
+
+        progress?.Report(new RetentionCleanupProgress(runs.Count, runs.Count, null));
+        return new RetentionCleanupResult(removedCount, removedBytes, errors);
+    }
+
+    private async Task<(string DestinationRoot, IReadOnlyList<BackupRun> Runs)> GetExpiredRunsAsync(string destinationPath,
+        int retentionDays, CancellationToken cancellationToken)
     {
         if (retentionDays is < 1 or > 3650)
             throw new ArgumentOutOfRangeException(nameof(retentionDays), "A retenção deve estar entre 1 e 3650 dias.");
@@ -84,37 +158,34 @@ public sealed class RetentionService
         // EnsureManagedDirectChild compares parents against.
         var destinationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationPath));
         var cutoffUtc = DateTime.UtcNow.AddDays(-retentionDays);
-        var removed = new List<string>();
 
         // Only runs that have a finish time, are not marked Running and started before the cutoff
         // qualify. For example, with 30 days at noon today, runs started before noon 30 days ago
         // are selected.
-        foreach (var run in (await GetRunsAsync(destinationRoot, cancellationToken)).Where(run =>
-                     run.FinishedAtUtc is not null && run.Status != BackupExecutionStatus.Running && run.StartedAtUtc < cutoffUtc))
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            EnsureManagedDirectChild(destinationRoot, run.DestinationPath);
-
-            // The manifest is read again just before deleting, and the folder is skipped unless it
-            // still names this run's id.
-            var manifest = await BackupPathLayout.TryReadManifestAsync(run.DestinationPath, cancellationToken);
-            if (manifest is null || !BackupPathLayout.IsApplicationId(manifest.ApplicationId) ||
-                manifest.RunId != run.Id)
-                continue;
-
-            Directory.Delete(run.DestinationPath, true);
-            removed.Add(run.DestinationPath);
-            await _logs.WriteAsync(new BackupLogEntry
-            {
-                Level = BackupLogLevel.Success,
-                Event = "retention.deleted",
-                Message = $"Backup antigo removido pela retenção de {retentionDays} dias.",
-                DestinationPath = run.DestinationPath
-            }, cancellationToken);
-        }
-
-        return removed;
+        var runs = (await GetRunsAsync(destinationRoot, cancellationToken)).Where(run =>
+            run.FinishedAtUtc is not null && run.Status != BackupExecutionStatus.Running && run.StartedAtUtc < cutoffUtc);
+        return (destinationRoot, runs.ToArray());
     }
+
+    private static async Task<bool> IsConfirmedRunAsync(string destinationRoot, BackupRun run, CancellationToken cancellationToken)
+    {
+        EnsureManagedDirectChild(destinationRoot, run.DestinationPath);
+
+        // The manifest is read again just before deleting, and the folder is skipped unless it
+        // still names this run's id.
+        var manifest = await BackupPathLayout.TryReadManifestAsync(run.DestinationPath, cancellationToken);
+        return manifest is not null && BackupPathLayout.IsApplicationId(manifest.ApplicationId) &&
+               manifest.RunId == run.Id;
+    }
+
+    private Task LogRetentionDeletedAsync(BackupRun run, int retentionDays, CancellationToken cancellationToken) =>
+        _logs.WriteAsync(new BackupLogEntry
+        {
+            Level = BackupLogLevel.Success,
+            Event = "retention.deleted",
+            Message = $"Backup antigo removido pela retenção de {retentionDays} dias.",
+            DestinationPath = run.DestinationPath
+        }, cancellationToken);
 
     /// <summary>Exclui uma execução finalizada do destino local, sempre como filha direta do destino.</summary>
     public async Task<BackupRun> DeleteRunAsync(string destinationPath, Guid runId,

@@ -104,11 +104,11 @@ public static partial class UserProfileValidator
     }
 
     /// <summary>
-    /// Removes every character outside A-Z and 0-9, then upper-cases the rest; dots, slashes and
+    /// Upper-cases the value, then removes every character outside A-Z and 0-9; dots, slashes and
     /// dashes in a formatted number are dropped.
     /// </summary>
     private static string NormalizeDocument(string value) =>
-        NonAlphaNumeric().Replace(value, string.Empty).ToUpperInvariant();
+        NonAlphaNumeric().Replace(value.ToUpperInvariant(), string.Empty);
 
     private static bool IsValidCpf(string value)
     {
