@@ -167,7 +167,7 @@ internal static class LogPdfExporter
     }
 
     /// <summary>Formata telefones brasileiros de 10 ou 11 dígitos; outros formatos ficam como digitados.</summary>
-    private static string FormatPhone(string value)
+    internal static string FormatPhone(string value)
     {
         // Only digits are counted, so punctuation and spaces in the input are ignored. "12
         // 3456-7890" has 10 digits and becomes "(12) 3456-7890".

@@ -155,13 +155,11 @@ public partial class MainWindow
         // Version.Build is -1 when the assembly version has only two parts. Math.Max clamps it, so
         // a version of 1.2 shows as "1.2.0".
         var versionText = version is null ? "Versão indisponível" : $"Versão {version.Major}.{version.Minor}.{Math.Max(version.Build, 0)} · Licença FREE";
-        // Three states: upload active, FTP available but upload switched off, or disabled.
-        var ftpText = _settings.Ftp.IsActive ? "Ativado" : _settings.Ftp.IsAvailable ? "Disponível (envio desligado)" : "Desativado";
         var nextText = scheduled ? _nextExecution.ToString("dd/MM/yyyy HH:mm", Formatting.PtBr) : "Não agendado";
         var lastText = _lastRun is not null
             ? _lastRun.StatusLabel + " · " + _lastRun.StartedAtUtc.ToLocalTime().ToString("dd/MM HH:mm", Formatting.PtBr)
             : "Ainda não executado";
-        _trayFlyout.Update(new TrayStatus(versionText, _backupRunning, _internetConnected, ftpText, _settings.Ftp.IsActive, nextText, lastText));
+        _trayFlyout.Update(new TrayStatus(versionText, _backupRunning, _internetConnected, FtpStatusLabel, _settings.Ftp.IsActive, nextText, lastText));
     }
 
     /// <summary>
@@ -188,10 +186,7 @@ public partial class MainWindow
     internal bool DemoMode { get; init; }
 
     private readonly FtpBackupService _ftp = new();
-    private readonly ObservableCollection<TicketCard> _ticketCards = [];
     private readonly PlannerInfoStore _plannerInfoStore = new();
-    private PlannerInfo _plannerInfo = new();
-    private readonly ObservableCollection<RunCard> _runCards = [];
     private readonly ObservableCollection<LogCard> _logCards = [];
     private readonly ObservableCollection<ErrorCard> _errorCards = [];
     /// <summary>
@@ -224,7 +219,6 @@ public partial class MainWindow
     /// Started in Window_Loaded only outside demo mode.
     /// </summary>
     private readonly System.Windows.Threading.DispatcherTimer _updateTimer = new() { Interval = TimeSpan.FromHours(12) };
-    private BackupSettings _settings = new();
     private UserProfile _profile = new();
     private ThemeColors _pendingColors = ThemeColors.DarkDefaults();
     private readonly ObservableCollection<ColorSwatch> _colorSwatches = [];
@@ -402,7 +396,7 @@ public partial class MainWindow
         _pendingProfilePhotoMimeType = null;
         _pendingCompanyLogoData = null;
         _pendingCompanyLogoMimeType = null;
-        ProfilePersonTypeComboBox.SelectedIndex = _profile.PersonType == ProfilePersonType.Company ? 1 : 0;
+        ProfilePersonTypeComboBox.SelectedIndex = _profile.PersonType == ProfilePersonType.LegalEntity ? 1 : 0;
         ProfileSocialNameTextBox.Text = _profile.SocialName;
         ProfileFullNameTextBox.Text = _profile.FullName;
         ProfileLegalNameTextBox.Text = _profile.LegalName;
@@ -592,7 +586,7 @@ public partial class MainWindow
 
     private void ShowBackupToast(BackupRun run)
     {
-        var success = run.Status == BackupExecutionStatus.Succeeded;
+        var success = run.Status == BackupExecutionStatus.Success;
         var title = success ? "Backup realizado com sucesso" : "Backup " + run.StatusLabel.ToLowerInvariant();
         // On success the message gives the file count and byte total. Otherwise it joins the run's
         // errors, with a generic line when the list is empty.
@@ -600,7 +594,7 @@ public partial class MainWindow
         // Runs that did not fully succeed bring the window forward so the problem is seen.
         if (!success) ShowWindow();
         // A partial success is shown as a warning and any other failure as an error.
-        ShowNotification(title, message, success ? "success" : run.Status == BackupExecutionStatus.PartiallySucceeded ? "warning" : "error");
+        ShowNotification(title, message, success ? "success" : run.Status == BackupExecutionStatus.Incomplete ? "warning" : "error");
         // The balloon appears only for successes while the window is hidden; failures have already
         // shown the window.
         if (success && !IsVisible) _trayIcon?.ShowBalloonTip(4000, title, message, WinForms.ToolTipIcon.Info);

@@ -48,8 +48,6 @@ public partial class MainWindow
     /// </summary>
     private readonly ObservableCollection<RunCard> _runCards = [];
     private readonly RetentionService _retention;
-    private readonly SupportTicketStore _supportTickets;
-    private readonly SendGridSupportService _supportEmail;
     /// <summary>
     /// Full path of the file picked for the next ticket; null means no attachment. It is reset once
     /// the ticket has been stored, so the next ticket starts without one.
@@ -573,7 +571,7 @@ public partial class MainWindow
                     try
                     {
                         localStep.Done();
-                        await _retention.DeleteRunAsync(_settings.DestinationPath, run.FolderName);
+                        await _retention.DeleteRunAsync(_settings.DestinationPath, run.Id);
                     }
                     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                     {
@@ -650,7 +648,7 @@ public partial class MainWindow
                 RunsEmptyText.Visibility = Visibility.Visible;
                 var result = await _retention.CleanUpAsync(_settings.DestinationPath, _settings.RetentionDays, dialog.CreateProgress());
                 await RefreshRunsAsync();
-                LogSafely(new BackupHistoryEntry(DateTimeOffset.Now, true, $"Limpeza removeu {result.RemovedCount} backup(s) e liberou {FormatHistoryBytes(result.RemovedBytes)}.", _settings.DestinationPath, string.Join("; ", result.Errors)));
+                LogSafely(new BackupHistoryEntry(DateTimeOffset.Now, true, $"Limpeza removeu {result.RemovedCount} backup(s) e liberou {Formatting.Bytes(result.RemovedBytes)}.", _settings.DestinationPath, string.Join("; ", result.Errors)));
                 // Any entry in result.Errors switches the notice to a warning and counts the items
                 // that were not deleted.
                 if (result.Errors.Count > 0)
@@ -680,7 +678,7 @@ public partial class MainWindow
                 RunsEmptyText.Visibility = Visibility.Visible;
                 var result = await _retention.CleanUpAsync(_settings.DestinationPath, _settings.RetentionDays, dialog.CreateProgress());
                 await RefreshRunsAsync();
-                LogSafely(new BackupHistoryEntry(DateTimeOffset.Now, true, $"Limpeza removeu {result.RemovedCount} backup(s) e liberou {FormatHistoryBytes(result.RemovedBytes)}.", _settings.DestinationPath, string.Join("; ", result.Errors)));
+                LogSafely(new BackupHistoryEntry(DateTimeOffset.Now, true, $"Limpeza removeu {result.RemovedCount} backup(s) e liberou {Formatting.Bytes(result.RemovedBytes)}.", _settings.DestinationPath, string.Join("; ", result.Errors)));
                 if (result.Errors.Count > 0)
                     ShowNotification("Limpeza concluída com alertas", $"{result.RemovedCount} backup(s) antigo(s) removido(s); {result.Errors.Count} item(ns) estão em uso e não foram apagados.", "warning");
                 else

@@ -205,14 +205,14 @@ public partial class MainWindow
                         SetPopupStatus("Informe uma quantidade de dias maior que zero.", "error");
                         return false;
                     }
-                    if (_showSystemErrors) await _systemErrorLogs.KeepRecentAsync(days);
-                    else await _logs.KeepOnlyRecentAsync(days);
+                    if (_showSystemErrors) await _systemErrorLogs.ClearAsync(days);
+                    else await _logs.ClearAsync(days);
                     await RefreshLogsAsync();
                     ShowNotification("Logs limpos", $"Os registros dos últimos {days} dias foram mantidos.", "success");
                     return true;
                 }
-                if (_showSystemErrors) await _systemErrorLogs.ClearAllAsync();
-                else await _logs.ClearAllAsync();
+                if (_showSystemErrors) await _systemErrorLogs.ClearAsync(null);
+                else await _logs.ClearAsync(null);
                 await RefreshLogsAsync();
                 ShowNotification("Logs limpos", _showSystemErrors ? "Os registros de erro foram removidos." : "Os registros da execução foram removidos.", "success");
                 return true;
@@ -281,7 +281,7 @@ public partial class MainWindow
     private static string StatusBrushKey(BackupExecutionStatus status) => status switch
     {
         BackupExecutionStatus.Success => "SuccessBrush",
-        BackupExecutionStatus.Queued or BackupExecutionStatus.PartiallyCompleted => "WarningBrush",
+        BackupExecutionStatus.Queued or BackupExecutionStatus.Incomplete => "WarningBrush",
         BackupExecutionStatus.Failed or BackupExecutionStatus.Cancelled => "ErrorBrush",
         _ => "ForegroundBrush"
     };
@@ -435,7 +435,7 @@ public partial class MainWindow
         return null;
     }
 
-    private void ShowNotification(string title, string message, string kind, int seconds = 0)
+    private void ShowNotification(string title, string message, string kind = "success", int seconds = 0)
     {
         // At most four notifications are shown. The oldest ones are dropped first to make room for
         // the new one.

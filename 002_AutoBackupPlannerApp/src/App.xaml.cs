@@ -1,0 +1,28 @@
+/*
+ * Starts the tray application. "--minimized", which the start-with-Windows entry passes, starts
+ * the window hidden in the tray; "--demo" keeps all data in a demo folder under the temp
+ * directory. Otherwise a data folder left under the former company name is moved into place
+ * first. The application ends only through an explicit shutdown, since closing the window hides
+ * it to the tray.
+ */
+using System.IO;
+using System.Windows;
+using AutoBackupPlanner.Core;
+
+namespace AutoBackupPlanner.App;
+
+public partial class App : Application
+{
+    private void Application_Startup(object sender, StartupEventArgs e)
+    {
+        var minimized = e.Args.Contains("--minimized", StringComparer.OrdinalIgnoreCase);
+        var demo = e.Args.Contains("--demo", StringComparer.OrdinalIgnoreCase);
+        // The data folder must be settled before the window's stores resolve their paths.
+        if (demo) BackupPathLayout.DataDirectoryOverride = Path.Combine(Path.GetTempPath(), "AutoBackupPlanner-Demo");
+        else BackupPathLayout.MigrateLegacyDataDirectory();
+
+        var window = new MainWindow(minimized) { DemoMode = demo };
+        MainWindow = window;
+        window.Show();
+    }
+}
