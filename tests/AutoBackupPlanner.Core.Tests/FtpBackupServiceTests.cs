@@ -9,9 +9,7 @@ namespace AutoBackupPlanner.Core.Tests;
 
 public sealed class FtpServerFixture : LocalServer
 {
-    public static readonly string Root = Directory.CreateTempSubdirectory("abp-ftp-").FullName;
-
-    public FtpServerFixture() : base("-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "{port}", "-w", "-d", Root, "-u", "backup", "-P", "segredo")
+    public FtpServerFixture() : base("-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "{port}", "-w", "-d", "{folder}", "-u", "backup", "-P", "segredo")
     {
     }
 
@@ -32,9 +30,9 @@ public sealed class FtpBackupServiceTests(FtpServerFixture server) : IClassFixtu
         var connection = server.Connection(" backups\\daily/ ");
 
         await _ftp.TestAsync(connection);
-        Assert.True(Directory.Exists(Path.Combine(FtpServerFixture.Root, "backups", "daily")));
+        Assert.True(Directory.Exists(Path.Combine(server.Folder, "backups", "daily")));
         var remotePath = await _ftp.UploadRunAsync(connection, temp.Combine("run-1"), "run-1");
-        var uploaded = Path.Combine(FtpServerFixture.Root, "backups", "daily", "run-1");
+        var uploaded = Path.Combine(server.Folder, "backups", "daily", "run-1");
         Assert.Equal("/backups/daily/run-1", remotePath);
         Assert.Equal("conteúdo", File.ReadAllText(Path.Combine(uploaded, "01_Docs", "a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(uploaded, "01_Docs", "sub", "b.txt")));

@@ -14,10 +14,8 @@ namespace AutoBackupPlanner.Core.Tests;
 
 public sealed class SendGridStandInFixture : LocalServer
 {
-    public static readonly string Outbox = Directory.CreateTempSubdirectory("abp-outbox-").FullName;
-
     public SendGridStandInFixture()
-        : base(Path.Combine(RepositoryRoot(), "stubs", "sendgrid_standin.py"), "--port", "{port}", "--outbox", Outbox)
+        : base(Path.Combine(RepositoryRoot(), "stubs", "sendgrid_standin.py"), "--port", "{port}", "--outbox", "{folder}")
     {
     }
 
@@ -28,7 +26,7 @@ public sealed class SendGridStandInFixture : LocalServer
     /// </summary>
     public JsonNode TakeMessage()
     {
-        var file = Assert.Single(Directory.GetFiles(Outbox));
+        var file = Assert.Single(Directory.GetFiles(Folder));
         var message = JsonNode.Parse(File.ReadAllText(file))!;
         File.Delete(file);
         return message;
@@ -102,7 +100,7 @@ public sealed class SupportEmailTests(SendGridStandInFixture standIn) : IClassFi
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.SendAsync(withoutKey, new SupportTicket(), null));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.SendErrorLogsAsync(withoutSender, [], "1"));
-        Assert.Empty(Directory.GetFiles(SendGridStandInFixture.Outbox));
+        Assert.Empty(Directory.GetFiles(standIn.Folder));
         var refusal = await Assert.ThrowsAsync<HttpRequestException>(() => service.SendErrorLogsAsync(blankSender, [], "1"));
 
         Assert.Equal(HttpStatusCode.BadRequest, refusal.StatusCode);

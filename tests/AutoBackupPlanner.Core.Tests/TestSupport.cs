@@ -40,7 +40,8 @@ public abstract class LocalServer : IDisposable
     {
         Port = FreePort();
         var start = new ProcessStartInfo(Python) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument.Replace("{port}", Port.ToString()));
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument.Replace("{port}", Port.ToString()).Replace("{folder}", Folder));
         _process = Process.Start(start)!;
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!Listening())
@@ -52,6 +53,11 @@ public abstract class LocalServer : IDisposable
     }
 
     public int Port { get; }
+
+    /// <summary>
+    /// The server's own folder ("{folder}" in its arguments), removed with it.
+    /// </summary>
+    public string Folder { get; } = Directory.CreateTempSubdirectory("abp-server-").FullName;
 
     public static string RepositoryRoot()
     {
@@ -84,6 +90,8 @@ public abstract class LocalServer : IDisposable
     public void Dispose()
     {
         if (!_process.HasExited) _process.Kill(true);
+        _process.WaitForExit();
         _process.Dispose();
+        Directory.Delete(Folder, true);
     }
 }
