@@ -14,9 +14,15 @@ namespace AutoBackupPlanner.App;
 internal sealed record PopupButton(string Id, string Label, string Style = "SecondaryButton", Func<Task<bool>>? Action = null);
 
 /// <summary>
-/// Kind is "success", "info", "warning" or "error".
+/// Kind is "success", "info", "warning" or "error". A class, so that removing one toast never
+/// removes an equal one shown beside it.
 /// </summary>
-public sealed record ToastItem(string Title, string Message, string Kind);
+public sealed class ToastItem(string title, string message, string kind)
+{
+    public string Title { get; } = title;
+    public string Message { get; } = message;
+    public string Kind { get; } = kind;
+}
 
 public sealed record SupportHourRow(string Day, string Hours, bool Closed);
 

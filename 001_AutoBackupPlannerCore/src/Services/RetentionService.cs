@@ -110,8 +110,8 @@ public sealed class RetentionService
     }
 
     /// <summary>
-    /// Limpa como CleanOlderThanAsync, mas uma pasta que não pode ser excluída (em uso) entra em
-    /// Errors e as demais continuam. Reports once per folder, then once with no folder at the end.
+    /// Cleans like CleanOlderThanAsync, but a folder that cannot be deleted (in use) goes into
+    /// Errors and the others go on. Reports once per folder, then once with no folder at the end.
     /// </summary>
     public async Task<RetentionCleanupResult> CleanUpAsync(string destinationPath, int retentionDays,
         IProgress<RetentionCleanupProgress>? progress = null, CancellationToken cancellationToken = default)
