@@ -89,6 +89,9 @@ public partial class MainWindow
         {
             if (_trayFlyout?.IsVisible == false) _trayFlyoutHiddenAt = DateTime.UtcNow;
         };
+        // A flyout closed with Alt+F4 cannot be shown again, so it is dropped and the next click
+        // makes a new one.
+        _trayFlyout.Closed += (_, _) => _trayFlyout = null;
         _trayFlyout.OpenRequested += (_, _) => ShowWindow();
         // The busy check and error reporting live inside RunBackupAsync, so this async handler
         // needs no try block.
@@ -329,7 +332,7 @@ public partial class MainWindow
         StartWithWindowsCheckBox.IsChecked = _settings.StartWithWindows;
         SettingsMessageText.Text = string.Empty;
         _pendingColors = _settings.CurrentColors.Clone();
-        ThemeService.ApplyColors(_pendingColors);
+        ThemeService.Apply(_settings.Theme, _pendingColors);
         UpdateThemeControls();
         UpdateCredentialStatus();
         UpdateFtpDisplay();

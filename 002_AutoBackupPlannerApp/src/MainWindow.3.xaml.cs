@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         _pendingColors = _settings.Theme == AppTheme.Light
             ? ThemeColors.LightDefaults()
             : ThemeColors.DarkDefaults();
-        ThemeService.ApplyColors(_pendingColors);
+        ThemeService.Apply(_settings.Theme, _pendingColors);
         UpdateThemeControls();
         SetSettingsMessage("Cores padrão restauradas. Salve as configurações para mantê-las.", "MutedBrush");
     }

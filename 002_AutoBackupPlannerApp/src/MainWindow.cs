@@ -570,8 +570,8 @@ public partial class MainWindow
                     localStep.Start();
                     try
                     {
-                        localStep.Done();
                         await _retention.DeleteRunAsync(_settings.DestinationPath, run.Id);
+                        localStep.Done();
                     }
                     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                     {

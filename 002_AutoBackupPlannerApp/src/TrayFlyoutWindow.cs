@@ -34,6 +34,7 @@ internal sealed class TrayFlyoutWindow : Window
         ShowInTaskbar = false;
         Topmost = true;
         SetResourceReference(BackgroundProperty, "SurfaceBrush");
+        SetResourceReference(ForegroundProperty, "ForegroundBrush");
         SetResourceReference(BorderBrushProperty, "BorderBrush");
         BorderThickness = new Thickness(1);
 
