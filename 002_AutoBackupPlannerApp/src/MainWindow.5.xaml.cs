@@ -44,6 +44,10 @@ public partial class MainWindow
     private TrayFlyoutWindow? _trayFlyout;
     private bool _showSystemErrors;
     private bool _updatingErrorCards;
+    /// <summary>
+    /// Set while SendErrorLogs_Click sends, so redrawing the logs page keeps its button disabled.
+    /// </summary>
+    private bool _sendingErrorLogs;
     private TaskCompletionSource<string?>? _popupResult;
     private bool _popupBusy;
     private byte[]? _pendingProfilePhotoData;

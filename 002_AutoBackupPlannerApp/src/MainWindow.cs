@@ -489,6 +489,8 @@ public partial class MainWindow
         foreach (var run in runs)
             _runCards.Add(new RunCard(run));
 
+        // Resets the loading text that a cleanup shows while it runs.
+        RunsEmptyText.Text = "Nenhuma execução encontrada no destino.";
         RunsEmptyText.Visibility = runs.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         RunsSummaryText.Text = runs.Length == 0
             ? "Cada card é uma execução de backup no destino configurado."

@@ -98,9 +98,9 @@ public partial class MainWindow
         PreviousLogsPageButton.IsEnabled = _logsPageNumber > 1;
         NextLogsPageButton.IsEnabled = _logsPageNumber < totalPages;
         ClearLogsButton.IsEnabled = entryCount > 0;
-        // The send button is enabled by the error count on either tab but is visible only on the
-        // error tab.
-        SendErrorLogsButton.IsEnabled = _allSystemErrors.Count > 0;
+        // The send button is enabled by the error count on either tab, unless a send is under way,
+        // but is visible only on the error tab.
+        SendErrorLogsButton.IsEnabled = _allSystemErrors.Count > 0 && !_sendingErrorLogs;
         SendErrorLogsButton.Visibility = _showSystemErrors ? Visibility.Visible : Visibility.Collapsed;
         LogsScroll.ScrollToTop();
     }
@@ -240,7 +240,8 @@ public partial class MainWindow
             return;
         }
         // The button is disabled during the send so a second click cannot send the same records
-        // twice.
+        // twice; the flag keeps ApplyLogsPage from enabling it again meanwhile.
+        _sendingErrorLogs = true;
         SendErrorLogsButton.IsEnabled = false;
         try
         {
@@ -253,6 +254,7 @@ public partial class MainWindow
             // If the send fails, nothing is deleted and the button state is restored. The early
             // return skips the deletion step.
             ShowError("Não foi possível enviar os logs ao desenvolvedor.", exception, "application.operation-error");
+            _sendingErrorLogs = false;
             SendErrorLogsButton.IsEnabled = _allSystemErrors.Count > 0;
             return;
         }
@@ -270,6 +272,7 @@ public partial class MainWindow
         }
         finally
         {
+            _sendingErrorLogs = false;
             SendErrorLogsButton.IsEnabled = _allSystemErrors.Count > 0;
         }
     }

@@ -122,8 +122,9 @@ public sealed class BackupEngine
                 {
                     run.Errors.Add("Não foi possível atualizar o manifesto: " + ex.Message);
                     // If the final manifest cannot be written, even a successful run becomes
-                    // Incomplete, while the file on disk keeps its earlier content.
-                    run.Status = BackupExecutionStatus.Incomplete;
+                    // Incomplete, while the file on disk keeps its earlier content. A failed or
+                    // cancelled run keeps its status.
+                    if (run.Status == BackupExecutionStatus.Success) run.Status = BackupExecutionStatus.Incomplete;
                 }
             }
 

@@ -43,15 +43,23 @@ public sealed class JsonLogStore
             // reuse an existing file. The flush followed by Move with overwrite replaces the log
             // in one step.
             var temporaryPath = $"{logPath}.{Guid.NewGuid():N}.tmp";
-            await using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write,
-                             FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
+            try
             {
-                await JsonSerializer.SerializeAsync(stream, entries, BackupPathLayout.JsonOptions,
-                    cancellationToken);
-                await stream.FlushAsync(cancellationToken);
-            }
+                await using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write,
+                                 FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
+                {
+                    await JsonSerializer.SerializeAsync(stream, entries, BackupPathLayout.JsonOptions,
+                        cancellationToken);
+                    await stream.FlushAsync(cancellationToken);
+                }
 
-            File.Move(temporaryPath, logPath, true);
+                File.Move(temporaryPath, logPath, true);
+            }
+            finally
+            {
+                // As in WriteFileAsync, a failed or cancelled append leaves no temporary copy.
+                if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
+            }
         }
         finally
         {

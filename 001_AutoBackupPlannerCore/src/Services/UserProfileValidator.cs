@@ -112,9 +112,9 @@ public static partial class UserProfileValidator
 
     private static bool IsValidCpf(string value)
     {
-        // A number made of one repeated character, such as eleven 1s, is rejected before the
-        // checksum.
-        if (value.Length != 11 || value.All(character => character == value[0]))
+        // A number with a letter, or made of one repeated character such as eleven 1s, is
+        // rejected before the checksum.
+        if (value.Length != 11 || !value.All(char.IsAsciiDigit) || value.All(character => character == value[0]))
             return false;
 
         var digits = value.Select(character => character - '0').ToArray();
@@ -143,7 +143,7 @@ public static partial class UserProfileValidator
 
     private static bool IsValidCnh(string value)
     {
-        if (value.Length != 11 || value.All(character => character == value[0]))
+        if (value.Length != 11 || !value.All(char.IsAsciiDigit) || value.All(character => character == value[0]))
             return false;
 
         var digits = value.Select(character => character - '0').ToArray();
