@@ -39,27 +39,7 @@ public sealed class JsonLogStore
             var logPath = GetDailyLogPath(entry.TimestampUtc);
             var entries = await ReadFileAsync(logPath, cancellationToken);
             entries.Add(entry);
-            // The random suffix keeps each temporary name unique, and CreateNew fails rather than
-            // reuse an existing file. The flush followed by Move with overwrite replaces the log
-            // in one step.
-            var temporaryPath = $"{logPath}.{Guid.NewGuid():N}.tmp";
-            try
-            {
-                await using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write,
-                                 FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
-                {
-                    await JsonSerializer.SerializeAsync(stream, entries, BackupPathLayout.JsonOptions,
-                        cancellationToken);
-                    await stream.FlushAsync(cancellationToken);
-                }
-
-                File.Move(temporaryPath, logPath, true);
-            }
-            finally
-            {
-                // As in WriteFileAsync, a failed or cancelled append leaves no temporary copy.
-                if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
-            }
+            await WriteFileAsync(logPath, entries, cancellationToken);
         }
         finally
         {
@@ -163,6 +143,9 @@ public sealed class JsonLogStore
     private static async Task WriteFileAsync(string path, List<BackupLogEntry> entries,
         CancellationToken cancellationToken)
     {
+        // The random suffix keeps each temporary name unique, and CreateNew fails rather than
+        // reuse an existing file. The flush followed by Move with overwrite replaces the log in
+        // one step.
         var temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";
         try
         {
