@@ -32,16 +32,16 @@ public partial class MainWindow
     internal static StackPanel PopupField(string label, UIElement input, string? hint = null)
     {
         var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
-        var lbl = new TextBlock { Text = label };
-        lbl.SetResourceReference(StyleProperty, "Texto.Rotulo");
-        panel.Children.Add(lbl);
+        var labelText = new TextBlock { Text = label };
+        labelText.SetResourceReference(StyleProperty, "Texto.Rotulo");
+        panel.Children.Add(labelText);
         panel.Children.Add(input);
         // With a null hint the panel holds only the label and the input.
         if (hint is not null)
         {
-            var h = new TextBlock { Text = hint, Margin = new Thickness(0, 4, 0, 0), FontSize = 10 };
-            h.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            panel.Children.Add(h);
+            var hintText = new TextBlock { Text = hint, Margin = new Thickness(0, 4, 0, 0), FontSize = 10 };
+            hintText.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+            panel.Children.Add(hintText);
         }
         return panel;
     }

@@ -141,10 +141,10 @@ public static class BackupPathLayout
     /// </summary>
     public static string GetSourceFolderName(int index, BackupSource source)
     {
-        var video = source.Kind == BackupSourceKind.Directory
+        var name = source.Kind == BackupSourceKind.Directory
             ? new DirectoryInfo(source.Path).Name
             : Path.GetFileNameWithoutExtension(source.Path);
-        var safe = string.Concat(video.Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character)).Trim();
+        var safe = string.Concat(name.Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character)).Trim();
         if (string.IsNullOrWhiteSpace(safe)) safe = source.Kind == BackupSourceKind.Directory ? "Pasta" : "Arquivo";
         return $"{index + 1:00}_{safe}";
     }

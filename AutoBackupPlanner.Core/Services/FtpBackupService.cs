@@ -7,7 +7,7 @@
  * that contain separators.
  */
 using FluentFTP;
-using FtpOptions = AutoBackupPlanner.Core.Models.FtpEncryption;
+using AutoBackupPlanner.Core.Models;
 
 namespace AutoBackupPlanner.Core.Services;
 
@@ -17,7 +17,7 @@ public sealed record FtpConnectionInfo(
     string Username,
     string Password,
     string RemoteDirectory,
-    FtpOptions Encryption);
+    FtpEncryption Encryption);
 
 public sealed class FtpBackupService
 {
@@ -116,8 +116,8 @@ public sealed class FtpBackupService
         var client = new AsyncFtpClient(connection.Host.Trim(), connection.Username.Trim(), connection.Password, connection.Port);
         client.Config.EncryptionMode = connection.Encryption switch
         {
-            FtpOptions.Explicit => FtpEncryptionMode.Explicit,
-            FtpOptions.Implicit => FtpEncryptionMode.Implicit,
+            FtpEncryption.Explicit => FtpEncryptionMode.Explicit,
+            FtpEncryption.Implicit => FtpEncryptionMode.Implicit,
             _ => FtpEncryptionMode.None
         };
         // 15 seconds, converted to the 15000 milliseconds the config expects.

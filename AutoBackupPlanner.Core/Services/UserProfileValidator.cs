@@ -65,7 +65,7 @@ public static partial class UserProfileValidator
 
         // Non-digits are stripped first, so spaces, brackets and dashes are ignored; 0 digits
         // passes as no number, 10 or 11 pass, and counts such as 9 or 12 fail.
-        var mobileDigits = DigitsOnly().Replace(profile.Mobile, string.Empty);
+        var mobileDigits = NonDigit().Replace(profile.Mobile, string.Empty);
         if (mobileDigits.Length != 0 && mobileDigits.Length is not 10 and not 11)
             throw new InvalidDataException("Informe um celular com DDD e 10 ou 11 dígitos.");
 
@@ -229,5 +229,5 @@ public static partial class UserProfileValidator
     /// Matches each non-digit; Replace with this keeps only the digits.
     /// </summary>
     [GeneratedRegex("\\D")]
-    private static partial Regex DigitsOnly();
+    private static partial Regex NonDigit();
 }
