@@ -69,7 +69,7 @@ public partial class MainWindow
     private void UpdateSupportContactDisplay()
     {
         static string Hours(bool open, TimeOnly start, TimeOnly end) =>
-            open ? $"{start:HH:mm} às {end:HH:mm}" : "FECHADO";
+            open ? $"{start:HH:mm} às {end:HH:mm}" : BackupSupportContact.Closed;
 
         var support = _plannerInfo.Support;
         SetContactText(SupportContactNameText, support.Name);

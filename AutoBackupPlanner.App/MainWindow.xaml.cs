@@ -20,6 +20,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AutoBackupPlanner.Core.Models;
+using AutoBackupPlanner.Core.Services;
 
 namespace AutoBackupPlanner.App;
 public partial class MainWindow
@@ -234,7 +235,7 @@ public partial class MainWindow
             return;
         }
         if (!await ConfirmAsync("Enviar logs de erro",
-            $"Serão enviados {errors.Length} registro(s) de erro, incluindo detalhes técnicos, ao desenvolvedor em suporte@desenvolvedor.example. "
+            $"Serão enviados {errors.Length} registro(s) de erro, incluindo detalhes técnicos, ao desenvolvedor em {SendGridSupportService.SupportAddress}. "
             + "Depois do envio, esses registros serão excluídos deste computador. Deseja continuar?", "Enviar"))
         {
             return;

@@ -8,6 +8,7 @@
  * FTP settings can be edited without touching the original.
  */
 using System.Text.Json.Serialization;
+using AutoBackupPlanner.Core.Services;
 
 namespace AutoBackupPlanner.Core.Models;
 
@@ -331,7 +332,7 @@ public sealed class BackupSupportContact
         // When both weekend days are off they collapse into one closed entry; otherwise both days
         // are always listed, and the one that is off shows Closed.
         if (!Saturday && !Sunday)
-            parts.Add("Sábado e domingo: FECHADO");
+            parts.Add($"Sábado e domingo: {Closed}");
         else
         {
             parts.Add($"Sábado: {(Saturday ? FormatHours(SaturdayStart, SaturdayEnd) : Closed)}");
@@ -380,7 +381,7 @@ public sealed class SystemErrorRecord
     /// <summary>
     /// Status is free text that defaults to "Aberto".
     /// </summary>
-    public string Status { get; set; } = "Aberto";
+    public string Status { get; set; } = SystemErrorLogStore.OpenStatus;
 }
 
 public sealed class BackupRun
@@ -429,7 +430,7 @@ public sealed class BackupManifest
     /// A constant default stamped on every new manifest; RunId and CreatedAtUtc have no defaults,
     /// so they stay Guid.Empty and DateTime.MinValue unless assigned.
     /// </summary>
-    public string ApplicationId { get; set; } = "EvdeNix.AutoBackupPlanner.v1";
+    public string ApplicationId { get; set; } = BackupPathLayout.ApplicationId;
     public Guid RunId { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public DateTime? FinishedAtUtc { get; set; }

@@ -59,8 +59,8 @@ public sealed class ConfigurationBackupService
         var backup = await JsonSerializer.DeserializeAsync<ConfigurationBackup>(stream, BackupPathLayout.JsonOptions, cancellationToken)
             ?? throw new InvalidDataException("O arquivo não contém um backup de configurações.");
         // Two format markers are accepted, with schema versions 1 and 2 only.
-        if (backup.Format is not ("AutoBackup Planner configuration backup" or "AutoBackup WelroNix configuration backup")
-            || backup.SchemaVersion is < 1 or > 2)
+        if (backup.Format is not (ConfigurationBackup.ExpectedFormat or ConfigurationBackup.LegacyFormat)
+            || backup.SchemaVersion is < ConfigurationBackup.MinimumSchemaVersion or > ConfigurationBackup.CurrentSchemaVersion)
             throw new InvalidDataException("O arquivo não é um backup válido do AutoBackup Planner.");
         if (backup.Settings is null || backup.Profile is null || backup.CreatedAtUtc == default)
             throw new InvalidDataException("O backup está incompleto ou foi criado em formato incompatível.");
