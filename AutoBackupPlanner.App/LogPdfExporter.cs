@@ -64,7 +64,7 @@ internal static class LogPdfExporter
 
         // The export stamp is drawn only on the first page, and the entry count includes every
         // entry.
-        graphics.DrawString($"Exportado em {DateTime.Now:dd/MM/yyyy HH:mm:ss} · {entries.Count} registro(s)", bodyFont, XBrushes.DimGray, new XPoint(XUnit.FromPoint(margin).Point, XUnit.FromPoint(y).Point));
+        graphics.DrawString($"Exportado em {DateTime.Now:dd/MM/yyyy HH:mm:ss} · {entries.Count} registro(s)", bodyFont, XBrushes.DimGray, new XPoint(margin, y));
         y += 22;
 
         // The body stops 72 points above the bottom margin, while the footer rule sits 64 above
@@ -149,7 +149,7 @@ internal static class LogPdfExporter
         var lines = new List<string>();
         var contactName = string.IsNullOrWhiteSpace(supportContact.Name) ? "Não informado" : supportContact.Name;
         var contactEmail = string.IsNullOrWhiteSpace(supportContact.Email) ? "Não informado" : supportContact.Email;
-        var contactCelular = string.IsNullOrWhiteSpace(supportContact.Celular) ? "Não informado" : FormatPhone(supportContact.Celular!);
+        var contactCelular = string.IsNullOrWhiteSpace(supportContact.Celular) ? "Não informado" : FormatPhone(supportContact.Celular);
         lines.AddRange(Wrap("Suporte: " + contactName + " | Email: " + contactEmail, 145));
         lines.AddRange(Wrap("Celular: " + contactCelular + " | Atendimento: " + supportContact.GetAvailabilityDescription(), 145));
         // At most four lines are kept. At 9-point spacing starting 12 below the rule, the last
@@ -185,12 +185,12 @@ internal static class LogPdfExporter
         var level = entry.Level.ToString().ToUpperInvariant();
         // Stored UTC times are shown in local time, and the level name is upper-cased. The header
         // baseline is one line below y.
-        graphics.DrawString($"• {index}. {entry.TimestampUtc.ToLocalTime():dd/MM/yyyy HH:mm:ss}  [{level}]  {entry.Event}", headerFont, XBrushes.DarkSlateGray, new XPoint(XUnit.FromPoint(margin).Point, XUnit.FromPoint(y + lineHeight).Point));
+        graphics.DrawString($"• {index}. {entry.TimestampUtc.ToLocalTime():dd/MM/yyyy HH:mm:ss}  [{level}]  {entry.Event}", headerFont, XBrushes.DarkSlateGray, new XPoint(margin, y + lineHeight));
 
         for (var lineIndex = 0; lineIndex < detailLines.Count; lineIndex++)
         {
             // Detail line i sits at y + lineHeight * (i + 2), indented 14 points under its header.
-            graphics.DrawString(detailLines[lineIndex], bodyFont, XBrushes.Black, new XPoint(XUnit.FromPoint(margin + 14).Point, XUnit.FromPoint(y + lineHeight * (lineIndex + 2)).Point));
+            graphics.DrawString(detailLines[lineIndex], bodyFont, XBrushes.Black, new XPoint(margin + 14, y + lineHeight * (lineIndex + 2)));
         }
     }
 

@@ -58,10 +58,9 @@ public partial class MainWindow : Window
     private sealed partial class DeleteStep
     {
         /// <summary>
-        /// The null! initialisers only silence nullable warnings, so each readonly field must be
-        /// assigned in a constructor before use.
+        /// The step's icon and detail line, made by its constructor and updated by Start and Done.
         /// </summary>
-        private readonly TextBlock _icon = null!;
-        private readonly TextBlock _detail = null!;
+        private readonly TextBlock _icon;
+        private readonly TextBlock _detail;
     }
 }

@@ -333,7 +333,7 @@ public partial class MainWindow
     /// </summary>
     private void EditorStrikethrough_Click(object sender, RoutedEventArgs e)
     {
-        var selection = (TextRange)SupportReportEditor.Selection;
+        var selection = SupportReportEditor.Selection;
         var current = selection.GetPropertyValue(Inline.TextDecorationsProperty) as TextDecorationCollection;
         var active = current is not null && current.Any(static decoration => decoration.Location == TextDecorationLocation.Strikethrough);
         selection.ApplyPropertyValue(Inline.TextDecorationsProperty, active ? null : TextDecorations.Strikethrough);
@@ -360,7 +360,7 @@ public partial class MainWindow
         using var dialog = new System.Windows.Forms.ColorDialog { FullOpen = true, AnyColor = true };
         if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
         var color = Color.FromRgb(dialog.Color.R, dialog.Color.G, dialog.Color.B);
-        ((TextRange)SupportReportEditor.Selection).ApplyPropertyValue(property, new SolidColorBrush(color));
+        SupportReportEditor.Selection.ApplyPropertyValue(property, new SolidColorBrush(color));
         SupportReportEditor.Focus();
     }
 
@@ -371,7 +371,7 @@ public partial class MainWindow
     /// </summary>
     private void EditorClearFormatting_Click(object sender, RoutedEventArgs e)
     {
-        ((TextRange)SupportReportEditor.Selection).ClearAllProperties();
+        SupportReportEditor.Selection.ClearAllProperties();
         SupportReportEditor.Focus();
     }
 

@@ -21,7 +21,7 @@ public sealed class ConfigurationBackupService
     {
         // GetDirectoryName returns null for a root path, and that case is turned into an error
         // here.
-        _ = Directory.CreateDirectory(Path.GetDirectoryName(path) ?? throw new InvalidOperationException("O caminho do backup é inválido."));
+        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? throw new InvalidOperationException("O caminho do backup é inválido."));
         // The "N" format gives 32 hex digits without hyphens, so concurrent exports never share a
         // temporary name. CreateNew below fails rather than reuse an existing file.
         var temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";

@@ -89,8 +89,7 @@ public sealed class FtpBackupService
             throw new ArgumentException("A pasta remota não pode conter \"..\".", nameof(remoteDirectory));
         // For example, " backups\daily/ " becomes "/backups/daily", and null or blank input
         // becomes "/".
-        normalized = "/" + normalized.Trim('/');
-        return normalized;
+        return "/" + normalized.Trim('/');
     }
 
     public static string GetRemoteRunPath(string remoteDirectory, string runFolderName)

@@ -194,8 +194,7 @@ public static partial class UserProfileValidator
             return;
         }
 
-        var size = image.Length;
-        if (size is 0 or > MaximumImageBytes)
+        if (image.Length is 0 or > MaximumImageBytes)
             throw new InvalidDataException("Cada imagem do perfil deve ter no máximo 2 MB.");
 
         // The leading bytes must match the fixed signature for the type; the length guards keep
